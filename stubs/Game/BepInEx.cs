@@ -65,6 +65,7 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+        private static readonly ManualLogSource log = new ManualLogSource("BepInEx");
 
         /// <summary>
         /// Registers every plug-in type by GUID, then gives each one a GameObject of its own
@@ -83,6 +84,7 @@ namespace BepInEx.Bootstrap
             }
             foreach (var (type, info) in fresh)
             {
+                log.LogInfo("Loading [" + info.Metadata.Name + " " + info.Metadata.Version + "]");
                 var go = new GameObject(info.Metadata.Name);
                 UnityEngine.Object.DontDestroyOnLoad(go);
                 info.Instance = (BaseUnityPlugin)go.AddComponent(type);
@@ -130,8 +132,6 @@ namespace BepInEx.Configuration
         private readonly BepInPlugin owner;
         private readonly Dictionary<(string, string), string> fileValues = new Dictionary<(string, string), string>();
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
-
-        public string ConfigFilePath => path;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
@@ -200,6 +200,5 @@ namespace BepInEx.Logging
         public void LogMessage(object data) => Log("Message", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }

@@ -77,7 +77,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponent<T>();
     }
 
     public class Transform : Component
@@ -325,7 +324,6 @@ namespace UnityEngine
     {
         private static readonly System.Random rng = new System.Random(0);
         public static int Range(int minInclusive, int maxExclusive) => minInclusive < maxExclusive ? rng.Next(minInclusive, maxExclusive) : minInclusive;
-        public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
@@ -362,12 +360,6 @@ namespace UnityEngine
     }
 }
 
-namespace UnityEngine.Bindings
-{
-    /// <summary>Placeholder: a plug-in imports this namespace and uses nothing of it.</summary>
-    internal static class Placeholder { }
-}
-
 namespace UnityEngine.Networking
 {
     /// <summary>The stand-in is always the host.</summary>
@@ -388,7 +380,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
         public void Invoke(T0 arg0) { foreach (var l in listeners.ToArray()) l(arg0); }
     }
 }
@@ -399,7 +390,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     public struct AsyncOperationHandle<TObject>
     {
         public TObject Result { get; }
-        public bool IsDone => true;
         internal AsyncOperationHandle(TObject result) { Result = result; }
         public TObject WaitForCompletion() => Result;
 

@@ -169,7 +169,7 @@ namespace RoR2
             {
                 var def = scenes.FirstOrDefault(s => s.name == name);
                 if (def) return def;
-                def = Def<SceneDef>(name, d => { d.sceneType = type; d.stageOrder = tier; });
+                def = Def<SceneDef>(name, d => d.sceneType = type);
                 scenes.Add(def);
                 if (teleporter) teleporterScenes.Add(name);
                 if (tier > 0)

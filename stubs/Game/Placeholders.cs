@@ -5,3 +5,4 @@ namespace RoR2.Artifacts { internal static class Placeholder { } }
 namespace RoR2.ExpansionManagement { internal static class Placeholder { } }
 namespace RoR2.UI { internal static class Placeholder { } }
 namespace RoR2.ContentManagement { internal static class Placeholder { } }
+namespace UnityEngine.Bindings { internal static class Placeholder { } }

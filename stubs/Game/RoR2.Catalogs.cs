@@ -140,7 +140,6 @@ namespace RoR2
     public class SceneDef : ScriptableObject
     {
         public SceneType sceneType = SceneType.Stage;
-        public int stageOrder;
         public SceneCollection destinationsGroup;
         internal SceneCollection loopedDestinationsGroup;
         public string cachedName => name;

@@ -24,7 +24,6 @@ namespace RoR2
         {
             public bool success;
             public GameObject spawnedInstance;
-            public DirectorSpawnRequest spawnRequest;
         }
 
         public GameObject prefab;
@@ -33,7 +32,7 @@ namespace RoR2
         public virtual SpawnResult DoSpawn(Vector3 position, Quaternion rotation, DirectorSpawnRequest directorSpawnRequest)
         {
             var go = Instantiate(prefab, position, rotation);
-            return new SpawnResult { success = true, spawnedInstance = go, spawnRequest = directorSpawnRequest };
+            return new SpawnResult { success = true, spawnedInstance = go };
         }
     }
 
