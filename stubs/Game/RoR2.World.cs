@@ -165,13 +165,8 @@ namespace RoR2
         public InteractableSpawnCard spawnCard;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnPrePopulateSceneServer(SceneDirector sceneDirector) =>
+        internal void OnPrePopulateSceneServer(SceneDirector sceneDirector) =>
             DirectorCore.instance.TrySpawnObject(new DirectorSpawnRequest(spawnCard, new DirectorPlacementRule { placementMode = DirectorPlacementRule.PlacementMode.Random }, Run.instance.stageRng));
-
-        internal static void PrePopulate(SceneDirector sceneDirector)
-        {
-            foreach (var spawner in FindObjectsOfType<DLC4SacrificeZoneSpawner>()) spawner.OnPrePopulateSceneServer(sceneDirector);
-        }
     }
 
     public class SceneDirector : MonoBehaviour
@@ -181,7 +176,7 @@ namespace RoR2
         /// <summary>Pre-population, the scene's interactables and map characters, then the event.</summary>
         internal void PopulateScene(SceneDef scene)
         {
-            DLC4SacrificeZoneSpawner.PrePopulate(this);
+            foreach (var spawner in FindObjectsOfType<DLC4SacrificeZoneSpawner>()) spawner.OnPrePopulateSceneServer(this);
             GameContent.PopulateScene(scene.cachedName);
             onPostPopulateSceneServer?.Invoke(this);
         }
@@ -351,8 +346,9 @@ namespace RoR2
         public DirectorCard monsterCard;
         private bool activated;
 
+        /// <summary>The shrine's directors stand ready: they spawn nothing until a player uses it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void Start() => activated = false;
+        private void Start() { }
 
         public void OnInteractionBegin(Interactor activator)
         {
