@@ -84,7 +84,7 @@ namespace RoR2
             { teamIndexOverride = team }).GetComponent<CharacterMaster>().GetBody();
 
         public static void Hit(CharacterBody attacker, CharacterBody victim) =>
-            victim.healthComponent.TakeDamage(new DamageInfo { damage = attacker.damage, attacker = attacker.gameObject, position = victim.corePosition });
+            victim.healthComponent.TakeDamage(new DamageInfo { damage = attacker.damage, attacker = attacker.gameObject });
 
         /// <summary>
         /// After 2 s the players use each Shrine of Halcyon and the teleporter; then every second

@@ -18,7 +18,6 @@ namespace RoR2
     {
         public float damage;
         public GameObject attacker;
-        public Vector3 position;
     }
 
     public class DamageReport
