@@ -29,8 +29,8 @@ namespace Tests
         {
             Host.Stage("dampcavesimple", 1, players: 2);
             GameHost.PlayStage();
-            Assert.Equal(Enumerable.Repeat("FireballsOnHit", Dropped()), Host.Pickups());
-            Assert.Equal(0, Dropped() % 2);
+            Assert.Equal(2, Dropped());
+            Assert.Equal(Enumerable.Repeat("FireballsOnHit", 2), Host.Pickups());
         }
 
         [Fact]

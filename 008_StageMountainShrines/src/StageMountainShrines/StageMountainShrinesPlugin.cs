@@ -89,6 +89,7 @@ namespace StageMountainShrines
             Log.LogInfo("Applied " + applied + " Mountain Shrine stack(s) to teleporter.");
         }
 
+        [HarmonyPriority(Priority.First)]
         private static void DropRewardsPrefix(BossGroup __instance)
         {
             try
