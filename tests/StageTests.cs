@@ -55,11 +55,13 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void E2_GildedHalcyonitesGetDoubleHealthAndTripleDamage(bool gildedOnly)
+        [InlineData(true, 2f, 600f)]
+        [InlineData(false, 2f, 600f)]
+        [InlineData(true, 1.25f, 390f)]
+        public void E2_GildedHalcyonitesGetDoubleHealthAndTripleDamage(bool gildedOnly, float healthMultiplier, float buffedHealth)
         {
             using var _ = Host.Set("custom.GuaranteedHalcyonShrine", "Halcyonite", "GildedOnly", gildedOnly);
+            using var m = Host.Set("custom.GuaranteedHalcyonShrine", "Halcyonite", "HealthMultiplier", healthMultiplier);
             Host.Stage("golemplains", 0);
             GameHost.Advance(0.2f);
             Host.Player.GetComponent<Interactor>().AttemptInteraction(Host.All<HalcyoniteShrineInteractable>()[0].gameObject);
@@ -69,7 +71,7 @@ namespace Tests
             foreach (var h in Host.Bodies("HalcyoniteBody"))
             {
                 var buffed = !gildedOnly || h.HasBuff(DLC2Content.Buffs.EliteAurelionite);
-                Assert.Equal(buffed ? 600f : 300f, h.maxHealth);
+                Assert.Equal(buffed ? buffedHealth : 300f, h.maxHealth);
                 Assert.Equal(buffed ? 45f : 15f, h.damage);
             }
         }
