@@ -52,14 +52,21 @@ namespace Tests
             Assert.Equal(Interactability.Disabled, recycler.GetInteractability(null));
         }
 
-        [Fact]
-        public void B4_BazaarGetsPrintersAndScrappersAtTheSpots()
+        [Theory]
+        [InlineData(70f, 20f, 5f, 5f, "Tier1,Tier2,Boss")]
+        [InlineData(0f, 0f, 1f, 0f, "Tier3")]
+        public void B4_BazaarGetsPrintersAndScrappersAtTheSpots(float white, float green, float red, float boss, string tiers)
         {
+            using var w = Host.Set(Guid, "Printers", "WhiteWeight", white);
+            using var g = Host.Set(Guid, "Printers", "GreenWeight", green);
+            using var r = Host.Set(Guid, "Printers", "RedWeight", red);
+            using var b = Host.Set(Guid, "Printers", "BossWeight", boss);
             Host.Stage("bazaar", 1);
             GameHost.Advance(3f);
             Assert.Contains("Bazaar: spawned 8 interactables.", Host.Log);
             var printers = Host.All<ShopTerminalBehavior>();
-            Assert.Equal(new[] { "(-110.70, -26.70, -46.40)", "(-132.00, -25.00, -29.70)", "(-133.30, -25.70, -17.90)", "(-143.80, -24.70, -23.60)" }, Spots(printers));
+            Assert.Equal(new[] { "(-110.70, -24.00, -46.40)", "(-132.00, -24.00, -29.70)", "(-133.30, -24.00, -17.90)", "(-143.80, -24.00, -23.60)" }, Spots(printers));
+            Assert.Equal(tiers, string.Join(",", printers.Select(p => p.itemTier).Distinct().OrderBy(t => t)));
             Assert.All(printers, p => Assert.Equal(p.itemTier, PickupCatalog.GetPickupDef(p.CurrentPickupIndex()).itemTier));
             Assert.Equal(4, Named("Scrapper").Length);
         }
@@ -71,7 +78,7 @@ namespace Tests
             Host.Stage("bazaar", 1);
             GameHost.Advance(3f);
             var quality = Host.All<ShopTerminalBehavior>().Where(p => PickupCatalog.GetPickupDef(p.CurrentPickupIndex()).internalName.EndsWith("(Uncommon)")).ToArray();
-            Assert.Equal(new[] { "(-121.40, -25.80, -38.00)", "(-138.50, -25.20, -20.70)" }, Spots(quality));
+            Assert.Equal(new[] { "(-121.40, -24.00, -38.00)", "(-138.50, -24.00, -20.70)" }, Spots(quality));
         }
 
         [Fact]
@@ -80,7 +87,7 @@ namespace Tests
             using var _ = Host.Set(Guid, "Placement", "PrinterPositions", "1,2,3,4; 5,x,7; 8,9; 10,11,12");
             Host.Stage("bazaar", 1);
             GameHost.Advance(3f);
-            Assert.Equal(new[] { "(1.00, 0.00, 3.00)", "(10.00, 11.00, 12.00)" }, Spots(Host.All<ShopTerminalBehavior>()));
+            Assert.Equal(new[] { "(1.00, 2.00, 3.00)", "(10.00, 11.00, 12.00)" }, Spots(Host.All<ShopTerminalBehavior>()));
             Assert.Equal("5,x,7", Assert.Single(Regex.Matches(Host.Log, "Bad position entry:(.*)")).Groups[1].Value.Trim());
         }
 
@@ -97,10 +104,11 @@ namespace Tests
             GameHost.Advance(1f);
             var essence = Host.All<GenericPickupController>();
             Assert.Equal(tier.HasValue ? 1 : 0, essence.Length);
+            Assert.DoesNotContain("[Error", Host.Log);
             if (!tier.HasValue) return;
             Assert.True(essence[0].isCommandCube);
             Assert.Equal(tier, PickupCatalog.GetPickupDef(essence[0].pickupIndex).itemTier);
-            Assert.Equal("(-85.00, -18.00, -25.00)", essence[0].transform.position.ToString());
+            Assert.Contains("Command Essence at (-85.00, -23.00, -25.00)", Host.Log);
         }
 
         [Theory]

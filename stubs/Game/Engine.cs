@@ -342,18 +342,20 @@ namespace UnityEngine
         public static int GetMask(params string[] layerNames) => layerNames.Contains("World") ? 1 : 0;
     }
 
-    /// <summary>The stand-in world is flat ground at height 0 on the World layer.</summary>
+    /// <summary>The stand-in world is flat ground at the scene's height on the World layer.</summary>
     public static class Physics
     {
+        public static float groundHeight;
+
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             hitInfo = default;
             var d = direction.normalized;
-            if ((layerMask & 1) == 0 || d.y >= 0f || origin.y < 0f) return false;
-            var distance = origin.y / -d.y;
+            if ((layerMask & 1) == 0 || d.y >= 0f || origin.y < groundHeight) return false;
+            var distance = (origin.y - groundHeight) / -d.y;
             if (distance > maxDistance) return false;
             hitInfo.point = origin + d * distance;
-            hitInfo.point.y = 0f;
+            hitInfo.point.y = groundHeight;
             hitInfo.distance = distance;
             return true;
         }

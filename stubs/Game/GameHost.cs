@@ -57,8 +57,9 @@ namespace RoR2
             var run = Run.instance;
             run.stageRng = new Xoroshiro128Plus(run.seed * 31UL + (ulong)run.stageClearCount);
             SceneCatalog.mostRecentSceneDef = def;
+            Physics.groundHeight = sceneName == "bazaar" ? -24f : 0f;
             var players = PlayerCharacterMasterController.instances;
-            for (var i = 0; i < players.Count; i++) players[i].master.SpawnBody(new Vector3(2f * i, 0f, 0f), Quaternion.identity);
+            for (var i = 0; i < players.Count; i++) players[i].master.SpawnBody(new Vector3(2f * i, Physics.groundHeight, 0f), Quaternion.identity);
             GameContent.LoadSceneObjects(sceneName);
             var stage = new GameObject("Stage").AddComponent<Stage>();
             stage.sceneDef = def;

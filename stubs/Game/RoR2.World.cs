@@ -104,10 +104,10 @@ namespace RoR2
             {
                 var dir = Quaternion.AngleAxis(rng.RangeFloat(0f, 360f), Vector3.up) * Vector3.forward;
                 position = center + dir * rng.RangeFloat(rule.minDistance, Mathf.Max(rule.minDistance, rule.maxDistance));
-                position.y = 0f;
+                position.y = Physics.groundHeight;
             }
             else if (rule.placementMode == DirectorPlacementRule.PlacementMode.Random)
-                position = new Vector3(rng.RangeFloat(-100f, 100f), 0f, rng.RangeFloat(-100f, 100f));
+                position = new Vector3(rng.RangeFloat(-100f, 100f), Physics.groundHeight, rng.RangeFloat(-100f, 100f));
             var result = directorSpawnRequest.spawnCard.DoSpawn(position, Quaternion.identity, directorSpawnRequest);
             directorSpawnRequest.onSpawnedServer?.Invoke(result);
             return result.spawnedInstance;
