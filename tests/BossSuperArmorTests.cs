@@ -58,17 +58,19 @@ namespace Tests
             Assert.True(ArmoredAfter(titan, 1));
         }
 
-        [Fact]
-        public void D2_TheRuleFollowsThePhaseStateAndResetsEachStage()
+        [Theory]
+        [InlineData("False Son Phase 2", typeof(EntityStates.MeridianEvent.Phase2), "FalseSonBossBody", "FalseSonBossBodyLunarShard")]
+        [InlineData("Echo of Providence Phase 3", typeof(EntityStates.Missions.ProvidenceBossEncounter.Phase3), "ProvBody", "ProvDesperationBody")]
+        public void D2_TheRuleFollowsThePhaseStateAndResetsEachStage(string phaseRule, System.Type phaseState, string body, string phaseBody)
         {
-            using var _ = Host.Set(Guid, "False Son Phase 2", "Enabled", false);
+            using var _ = Host.Set(Guid, phaseRule, "Enabled", false);
             Host.Stage("golemplains", 0, karma: 1);
-            Assert.True(ArmoredAfter(GameHost.SpawnCharacter("FalseSonBossBody", Vector3.zero), 2));
-            new GameObject("MeridianEvent").AddComponent<EntityStateMachine>().SetState(new EntityStates.MeridianEvent.Phase2());
-            Assert.False(ArmoredAfter(GameHost.SpawnCharacter("FalseSonBossBody", Vector3.zero), 2));
+            Assert.True(ArmoredAfter(GameHost.SpawnCharacter(body, Vector3.zero), 2));
+            new GameObject("Encounter").AddComponent<EntityStateMachine>().SetState((EntityState)System.Activator.CreateInstance(phaseState));
+            Assert.False(ArmoredAfter(GameHost.SpawnCharacter(body, Vector3.zero), 2));
             GameHost.EnterScene("golemplains");
-            Assert.False(ArmoredAfter(GameHost.SpawnCharacter("FalseSonBossBodyLunarShard", Vector3.zero), 2));
-            Assert.True(ArmoredAfter(GameHost.SpawnCharacter("FalseSonBossBody", Vector3.zero), 2));
+            Assert.False(ArmoredAfter(GameHost.SpawnCharacter(phaseBody, Vector3.zero), 2));
+            Assert.True(ArmoredAfter(GameHost.SpawnCharacter(body, Vector3.zero), 2));
         }
 
         [Fact]
