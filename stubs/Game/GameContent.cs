@@ -1,6 +1,6 @@
 // Stand-in for the game's content: the one table of items, equipment, buffs, bodies, cards,
-// prefabs, scenes and stage pools (../shared/CONTENT.md), the asset table that Addressables reads,
-// and what each scene holds. Numbers not given there are this table's own plain choices.
+// prefabs, scenes and stage pools, the asset table that Addressables reads,
+// and what each scene holds. Its numbers are the stand-in's own plain choices.
 using System;
 using System.Collections.Generic;
 using System.IO;
