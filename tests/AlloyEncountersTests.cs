@@ -105,6 +105,23 @@ namespace Tests
             Assert.Contains("RoboBallBuddy", Host.Pickups());
         }
 
+        [Fact]
+        public void A3_WorshipUnitKilledBeforeTheTeleporterLeavesItsBossesToBeat()
+        {
+            using var a = Host.Set(Guid, "SirensCall", "OverloadingHunterBoss", false);
+            using var b = Host.Set(Guid, "SirensCall", "WorshipUnitActivatesTeleporter", false);
+            Host.Stage("shipgraveyard", 3);
+            GameHost.Advance(0.3f);
+            Host.Kill(Host.Bodies("SuperRoboBallBossBody")[0]);
+            GameHost.Advance(0.3f);
+            var tp = Host.UseTeleporter();
+            GameHost.Advance(31f);
+            Assert.Equal(Charged, tp.activationState);
+            foreach (var solus in Host.Bodies("RoboBallBossBody")) Host.Kill(solus);
+            GameHost.Advance(0.3f);
+            Assert.Equal(Finished, tp.activationState);
+        }
+
         private static int DescentShrines() => Host.All<PurchaseInteraction>().Count(p => p.name.StartsWith("ShrineOfDescent"));
 
         [Fact]

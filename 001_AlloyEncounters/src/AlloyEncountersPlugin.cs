@@ -529,7 +529,8 @@ namespace AlloyEncounters
                 SetMonstersCleared(tp, false);
                 yield return wait;
             }
-            if (tp)
+            // An idle teleporter has no boss squad yet, so its flag stays uncleared.
+            if (tp && !tp.isIdle)
             {
                 var squad = tp.bossGroup ? tp.bossGroup.combatSquad : null;
                 SetMonstersCleared(tp, !squad || SquadDefeated(squad) || squad.memberCount == 0);
