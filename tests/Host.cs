@@ -27,7 +27,7 @@ namespace Tests
             var config = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
             if (Directory.Exists(config)) Directory.Delete(config, true);
             Directory.CreateDirectory(config);
-            File.WriteAllText(Path.Combine(config, "custom.UnifiedStagePool.cfg"), "[Stages]\nExtraStages = sanctum:3, broken, golemplains:9\n");
+            File.WriteAllText(Path.Combine(config, "custom.UnifiedStagePool.cfg"), "[Stages]\nExtraStages = sanctum:3, broken, golemplains:9, sunkentombs_wormsworms:4\n");
             File.WriteAllText(Path.Combine(config, "custom.BossSuperArmor.cfg"), "[Extra Bodies]\nExtraBodyNames = BeetleQueen2Body, TitanBody\n");
             Example.Plugins.Load(false);
             GameHost.LoadGame();

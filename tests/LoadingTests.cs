@@ -28,7 +28,7 @@ namespace Tests
                 Assert.Equal(entries, lines.Count(l => l.StartsWith("## ") && !l.StartsWith("## Settings") && !l.StartsWith("## Plugin GUID")));
             }
             var pool = File.ReadAllText(Path.Combine("BepInEx", "config", "custom.UnifiedStagePool.cfg"));
-            Assert.Contains("ExtraStages = sanctum:3, broken, golemplains:9", pool);
+            Assert.Contains("ExtraStages = sanctum:3, broken, golemplains:9, sunkentombs_wormsworms:4", pool);
             var owners = Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners).ToHashSet();
             Assert.Subset(owners, new[] { "custom.AlloyEncounters", "custom.BazaarOverhaul", "custom.BossSuperArmor", "custom.GuaranteedHalcyonShrine", "custom.StageBosses", "custom.StageMountainShrines" }.ToHashSet());
         }
@@ -44,7 +44,7 @@ namespace Tests
                 Assert.Subset(Pool(Tier(1)).ToHashSet(), new[] { "lakes", "lakesnight", "village", "villagenight" }.ToHashSet());
                 Assert.Contains("lemuriantemple", Pool(Tier(2)));
                 Assert.Subset(Pool(Tier(3)).ToHashSet(), new[] { "habitat", "habitatfall", "sanctum" }.ToHashSet());
-                Assert.Contains("conduitcanyon", Pool(Tier(4)));
+                Assert.Subset(Pool(Tier(4)).ToHashSet(), new[] { "conduitcanyon", "sunkentombs_wormsworms" }.ToHashSet());
                 Assert.Single(Pool(Tier(1)), "golemplains");
                 Assert.DoesNotContain("broken", Enumerable.Range(1, 5).SelectMany(t => Pool(Tier(t))));
                 Assert.Equal(new[] { 3 }, Enumerable.Range(1, 5).Where(t => Pool(Tier(t)).Contains("sanctum")));

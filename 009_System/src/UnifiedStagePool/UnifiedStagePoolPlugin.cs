@@ -36,9 +36,13 @@ namespace UnifiedStagePool
             mergeLoopVariants = Config.Bind("Loops", "MergeLoopVariants", true, "Every stage pool contains both the normal and the loop-variant stages, before and after looping (villagenight, lakesnight, etc.).");
             addedWeight = Config.Bind("Stages", "AddedStageWeight", 1f, "Selection weight for added stages (vanilla stages are 1).");
             routeNormalExit = Config.Bind("Routes", "RouteStagesUseNormalExit", true, "Added route stages lead into the normal pool of the next stage instead of continuing their route.");
-            // Any exception is only logged, so a partial application can remain.
-            try { Apply(); }
-            catch (Exception ex) { Log.LogError(ex); }
+            // Any exception is only logged, so a partial application can remain. The pools change
+            // once the game has loaded, when the scene catalog can name other mods' stages.
+            RoR2Application.onLoad += () =>
+            {
+                try { Apply(); }
+                catch (Exception ex) { Log.LogError(ex); }
+            };
         }
 
         static SceneCollection.SceneEntry[] Raw(SceneCollection c)
