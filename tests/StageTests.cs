@@ -57,7 +57,7 @@ namespace Tests
         [Theory]
         [InlineData(true, 2f, 600f)]
         [InlineData(false, 2f, 600f)]
-        [InlineData(true, 1.25f, 390f)]
+        [InlineData(true, 1.05f, 330f)]
         public void E2_GildedHalcyonitesGetDoubleHealthAndTripleDamage(bool gildedOnly, float healthMultiplier, float buffedHealth)
         {
             using var _ = Host.Set("custom.GuaranteedHalcyonShrine", "Halcyonite", "GildedOnly", gildedOnly);

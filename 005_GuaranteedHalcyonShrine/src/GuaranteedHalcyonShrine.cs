@@ -223,9 +223,10 @@ namespace GuaranteedHalcyonShrine
 
             HalcyonBuffed marker = master.gameObject.AddComponent<HalcyonBuffed>();
             // Each BoostHp stack is treated as +10% max health. For example, a multiplier of 2.0
-            // gives (2-1)*10 = 10 stacks, and 1.25 rounds to 3 stacks (+30%). Values at or below 1
-            // give no stacks, so health is never lowered.
-            int hpStacks = Mathf.Max(0, (int)Math.Round((HealthMultiplier.Value - 1f) * 10f, MidpointRounding.AwayFromZero));
+            // gives (2-1)*10 = 10 stacks, and 1.25 rounds to 3 stacks (+30%), worked out in
+            // decimal so that 1.05 gives 1 stack. Values at or below 1 give no stacks, so health is
+            // never lowered.
+            int hpStacks = Mathf.Max(0, (int)Math.Round(((decimal)HealthMultiplier.Value - 1m) * 10m, MidpointRounding.AwayFromZero));
             if (hpStacks > 0)
                 master.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, hpStacks);
             float before = body.damage;
