@@ -110,7 +110,7 @@ namespace StageBosses
             SceneDef s = SceneCatalog.mostRecentSceneDef;
             // With no scene loaded yet this returns empty, and RuleForScene then normally finds no
             // rule.
-            return (bool)s ? s.cachedName : string.Empty;
+            return s ? s.cachedName : string.Empty;
         }
 
         private static StageRule RuleForScene()
@@ -126,11 +126,11 @@ namespace StageBosses
             try
             {
                 SpawnCard sc = card != null ? card.GetSpawnCard() : null;
-                if (!(bool)sc || !sc.prefab) return false;
+                if (!sc || !sc.prefab) return false;
                 CharacterMaster cm = sc.prefab.GetComponent<CharacterMaster>();
-                if (!(bool)cm || !cm.bodyPrefab) return false;
+                if (!cm || !cm.bodyPrefab) return false;
                 CharacterBody cb = cm.bodyPrefab.GetComponent<CharacterBody>();
-                return (bool)cb && cb.isChampion;
+                return cb && cb.isChampion;
             }
             catch { return false; }
         }
@@ -143,10 +143,10 @@ namespace StageBosses
                 TeleporterInteraction tp = TeleporterInteraction.instance;
                 // Only the teleporter's boss director is changed; other directors keep their
                 // normal spawns.
-                if (!(bool)tp || tp.bossDirector != __instance) return;
+                if (!tp || tp.bossDirector != __instance) return;
 
                 StageRule rule = RuleForScene();
-                if (rule != null && rule.bossEnabled.Value && (bool)rule.card)
+                if (rule != null && rule.bossEnabled.Value && rule.card)
                 {
                     __instance.OverrideCurrentMonsterCard(new DirectorCard { spawnCard = rule.card, selectionWeight = 1 });
                     EnsureAffordable(__instance, rule.card);
@@ -197,7 +197,7 @@ namespace StageBosses
 
         private static void EnsureAffordable(CombatDirector director, SpawnCard card)
         {
-            if (!(bool)director || !(bool)card) return;
+            if (!director || !card) return;
             // Gives a 10% margin over the card cost, so a 600-credit card leaves the director with
             // at least 660.
             float need = card.directorCreditCost * 1.1f;
@@ -270,7 +270,7 @@ namespace StageBosses
         {
             try
             {
-                if (!NetworkServer.active || !(bool)__instance || !(bool)Run.instance) return true;
+                if (!NetworkServer.active || !__instance || !Run.instance) return true;
 
                 SanctumBossMarker marker = __instance.GetComponent<SanctumBossMarker>();
                 // The applied flag keeps the doubling to once per group even if DropRewards runs
@@ -288,7 +288,7 @@ namespace StageBosses
                 }
 
                 TeleporterInteraction tp = TeleporterInteraction.instance;
-                if (!(bool)tp || tp.bossGroup != __instance) return true;
+                if (!tp || tp.bossGroup != __instance) return true;
                 StageRule rule = RuleForScene();
                 if (rule == null || rule.dropsEnabled == null || !rule.dropsEnabled.Value || rule.items.Length == 0) return true;
 
@@ -330,8 +330,8 @@ namespace StageBosses
 
         private void OnBodyStart(CharacterBody body)
         {
-            if (!NetworkServer.active || !(bool)body) return;
-            string name = BodyCatalog.GetBodyName(body.bodyIndex) as string;
+            if (!NetworkServer.active || !body) return;
+            string name = BodyCatalog.GetBodyName(body.bodyIndex);
             if (name != null && sanctumScavs.Contains(name))
                 StartCoroutine(MarkSanctumGroup(body));
         }
@@ -340,7 +340,7 @@ namespace StageBosses
         {
             // Polls up to 20 times at 0.5 s intervals, so about 10 s, because the boss group may
             // not exist when the body starts.
-            for (int i = 0; i < 20 && (bool)body; i++)
+            for (int i = 0; i < 20 && body; i++)
             {
                 yield return new WaitForSeconds(0.5f);
                 if (!body) yield break;
@@ -351,7 +351,7 @@ namespace StageBosses
                     if (m != null) g = m.Invoke(null, new object[] { body }) as BossGroup;
                 }
                 catch (Exception e) { Log.LogError(e); break; }
-                if ((bool)g)
+                if (g)
                 {
                     // Several sanctum scavengers can share one group; the check avoids adding a
                     // second marker.
