@@ -75,10 +75,6 @@ namespace AlloyEncounters
         private static float redWindowEnd = -1f;
         private static int redConversionsLeft;
 
-        public AlloyEncountersPlugin()
-        {
-        }
-
         private void Awake()
         {
             Instance = this;
@@ -317,7 +313,6 @@ namespace AlloyEncounters
         private static void ProtectBody(CharacterBody body)
         {
             if (!body) return;
-            // ImmuneToExecutes | ImmuneToVoidDeath
             body.bodyFlags |= CharacterBody.BodyFlags.ImmuneToExecutes | CharacterBody.BodyFlags.ImmuneToVoidDeath;
         }
 
@@ -356,8 +351,8 @@ namespace AlloyEncounters
                 if (kind == AlloyMarker.Kind.SirenHunter) MultiplyStat(master.inventory, RoR2Content.Items.BoostHp, SirenHunterHpMult.Value);
                 SetDamageMult(master, marker, kind == AlloyMarker.Kind.SirenHunter ? SirenHunterDamageMult.Value : Stage2HunterDamageMult.Value);
                 marker.statsApplied = true;
-                var bodyObj = master.GetBody();
-                if (bodyObj) ProtectBody(bodyObj);
+                var body = master.GetBody();
+                if (body) ProtectBody(body);
                 // Also hooked on onBodyStart, so a body respawned for the same master keeps the
                 // immunity flags.
                 master.onBodyStart += ProtectBody;

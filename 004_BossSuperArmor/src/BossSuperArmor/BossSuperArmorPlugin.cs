@@ -537,8 +537,6 @@ namespace BossSuperArmor
             public ConfigEntry<float> duration;
             public string name;
 
-            public ArmorRule() { }
-
             /// <summary>
             /// Percent is converted to a fraction with a floor of 0.001. Example: 25 gives 0.25,
             /// and 0 gives 0.001, so a zero setting never triggers on every hit.
