@@ -360,22 +360,22 @@ namespace BossSuperArmor
         private static void SetStatePostfix(EntityStates.EntityState newState)
         {
             if (newState == null) return;
-            var ns = newState.GetType().FullName;
-            if (ns == null) return;
+            var stateName = newState.GetType().FullName;
+            if (stateName == null) return;
 
-            if (ns.StartsWith("EntityStates.Missions.ProvidenceBossEncounter.Phase", StringComparison.Ordinal))
+            if (stateName.StartsWith("EntityStates.Missions.ProvidenceBossEncounter.Phase", StringComparison.Ordinal))
             {
                 // Example: a state type name ending in "Phase3" sets the phase to 3. A non-digit
                 // last character leaves the phase unchanged.
-                if (int.TryParse(ns.Substring(ns.Length - 1), out var p)) providencePhase = p;
+                if (int.TryParse(stateName.Substring(stateName.Length - 1), out var p)) providencePhase = p;
             }
-            else if (ns.StartsWith("EntityStates.MeridianEvent.Phase", StringComparison.Ordinal))
+            else if (stateName.StartsWith("EntityStates.MeridianEvent.Phase", StringComparison.Ordinal))
             {
-                if (int.TryParse(ns.Substring(ns.Length - 1), out var p)) falseSonPhase = p;
+                if (int.TryParse(stateName.Substring(stateName.Length - 1), out var p)) falseSonPhase = p;
             }
-            else if (ns.StartsWith("EntityStates.Missions.BrotherEncounter.Phase", StringComparison.Ordinal))
+            else if (stateName.StartsWith("EntityStates.Missions.BrotherEncounter.Phase", StringComparison.Ordinal))
             {
-                if (int.TryParse(ns.Substring(ns.Length - 1), out var p)) mithrixPhase = p;
+                if (int.TryParse(stateName.Substring(stateName.Length - 1), out var p)) mithrixPhase = p;
             }
         }
 
