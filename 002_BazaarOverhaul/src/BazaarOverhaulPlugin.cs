@@ -66,7 +66,7 @@ namespace BazaarOverhaul
         /// These slots are filled by async Addressables callbacks and stay null until loading
         /// finishes. SpawnAt skips a null card rather than failing.
         /// </summary>
-        static readonly InteractableSpawnCard[] duplicatorCards = new InteractableSpawnCard[4];
+        static readonly InteractableSpawnCard[] duplicatorCards = new InteractableSpawnCard[DuplicatorPaths.Length];
         static GameObject commandCubePrefab;
 
         // Newt
@@ -560,14 +560,14 @@ namespace BazaarOverhaul
 
         static InteractableSpawnCard[] GetQualityCards()
         {
-            InteractableSpawnCard[] cards = new InteractableSpawnCard[4];
+            InteractableSpawnCard[] cards = new InteractableSpawnCard[QualityFields.Length];
             try
             {
                 // The nested type is looked up by assembly-qualified name ('+' marks nesting). If
                 // the type or any field is missing, the matching entries stay null.
                 Type t = Type.GetType("ItemQualities.ItemQualitiesContent+SpawnCards, ItemQualities");
                 if (t == null) return cards;
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < QualityFields.Length; i++)
                 {
                     FieldInfo f = t.GetField(QualityFields[i], BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
                     if (f != null) cards[i] = f.GetValue(null) as InteractableSpawnCard;

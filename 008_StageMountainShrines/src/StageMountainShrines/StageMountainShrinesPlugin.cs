@@ -27,7 +27,7 @@ namespace StageMountainShrines
             Log = Logger;
 
             int[] defaults = { 2, 2, 1, 1, 1 };
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < StageStacks.Length; i++)
             {
                 StageStacks[i] = Config.Bind("Stacks", "Stage" + (i + 1), defaults[i],
                     "Number of Mountain Shrine effects applied to the stage " + (i + 1) + " teleporter.");

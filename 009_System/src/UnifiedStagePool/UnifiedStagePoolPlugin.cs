@@ -56,7 +56,7 @@ namespace UnifiedStagePool
         {
             // Loading blocks until done; any failure is logged and yields null so callers can skip
             // that pool.
-            try { var h = Addressables.LoadAssetAsync<T>(path); return h.WaitForCompletion(); }
+            try { return Addressables.LoadAssetAsync<T>(path).WaitForCompletion(); }
             catch (Exception ex) { Log.LogWarning("Could not load " + path + ": " + ex.Message); return null; }
         }
 
